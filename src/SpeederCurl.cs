@@ -51,6 +51,12 @@ namespace Speeder.Core
         public string DebugStr = "";//用于捕获IP的字符串
 
         #endregion
+        static SpeederCurl()
+        {
+            //gb2312、gbk 等代码页编码
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public SpeederCurl(TaskInfo task)
         {
             TaskInfo = task;
@@ -534,7 +540,7 @@ namespace Speeder.Core
             try
             {
                 header = header.Replace("\0", "");
-                heads = header.Split(new string[] { Environment.NewLine + Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                heads = header.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var item in heads)
                 {
                     resp.header.Add(item);

@@ -22,7 +22,12 @@ namespace Speeder.Tests
 
         private static byte[] Http(string status, string body, string headers = "")
         {
-            return Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + body.Length + "\r\n" + headers + "\r\n" + body);
+            return Http(status, Encoding.ASCII.GetBytes(body), headers);
+        }
+
+        private static byte[] Http(string status, byte[] body, string headers = "")
+        {
+            return Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + body.Length + "\r\n" + headers + "\r\n").Concat(body).ToArray();
         }
 
         [Fact]
@@ -114,8 +119,23 @@ namespace Speeder.Tests
             data_b stopped = Exec(new TaskInfo { url = server.Url + "moved", redirect = 0, correct_str = "landed" });
 
             Assert.Equal(0, followed.resp_info.resp_result);
+            Assert.Equal(2, followed.resp_info.header.Count);
+            Assert.StartsWith("HTTP/1.1 301", followed.resp_info.header[0]);
             Assert.Equal(1, stopped.resp_info.resp_result);
             Assert.StartsWith("HTTP/1.1 301", Assert.Single(stopped.resp_info.header));
+        }
+
+        [Fact]
+        public void DeclaredCharsetDecodesThePage()
+        {
+            //"成功" in gb2312
+            byte[] page = Encoding.ASCII.GetBytes("<html><head><meta charset=\"gb2312\"></head><body>")
+                .Concat(new byte[] { 0xB3, 0xC9, 0xB9, 0xA6 }).Concat(Encoding.ASCII.GetBytes("</body></html>")).ToArray();
+            using TestServer server = new TestServer(request => Http("200 OK", page));
+
+            data_b result = Exec(new TaskInfo { url = server.Url, correct_str = "成功" });
+
+            Assert.Equal(0, result.resp_info.resp_result);
         }
 
         [Fact]
