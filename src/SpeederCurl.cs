@@ -208,7 +208,7 @@ namespace Speeder.Core
                         myCurl.SetOpt(CURLoption.CURLOPT_HTTPGET, true);
                         break;
                     case 1:
-                        myCurl.SetOpt(CURLoption.CURLOPT_HTTPPOST, true);
+                        myCurl.SetOpt(CURLoption.CURLOPT_POST, true);
                         break;
                     case 2:
                         myCurl.SetOpt(CURLoption.CURLOPT_NOBODY, true);
@@ -632,6 +632,10 @@ namespace Speeder.Core
         {
             byte[] temp = buf;
             int length = temp.Length;
+            if (ReceiveHeaderSize + length > HeadersData.Length)
+            {
+                System.Array.Resize(ref HeadersData, ReceiveHeaderSize + length + SURPLUS_SIZE);
+            }
             System.Array.Copy(temp, 0, HeadersData, ReceiveHeaderSize, length);
             ReceiveHeaderSize += length;
             return size * nmemb;
@@ -692,7 +696,7 @@ namespace Speeder.Core
         {
             string urlReal = TaskInfo.url;
             Uri url = new Uri(TaskInfo.url);
-            urlReal = urlReal.Replace(url.Host, ip);
+            urlReal = new Regex(Regex.Escape(url.Host), RegexOptions.IgnoreCase).Replace(urlReal, ip, 1, urlReal.IndexOf("://") + 3);
             host = url.Host;
             return urlReal;
         }
