@@ -630,13 +630,12 @@ namespace Speeder.Core
         //头
         private int OnHeaderData(byte[] buf, int size, int nmemb, object extraData)
         {
-            byte[] temp = buf;
-            int length = temp.Length;
+            int length = buf.Length;
             if (ReceiveHeaderSize + length > HeadersData.Length)
             {
                 System.Array.Resize(ref HeadersData, ReceiveHeaderSize + length + SURPLUS_SIZE);
             }
-            System.Array.Copy(temp, 0, HeadersData, ReceiveHeaderSize, length);
+            System.Array.Copy(buf, 0, HeadersData, ReceiveHeaderSize, length);
             ReceiveHeaderSize += length;
             return size * nmemb;
         }
@@ -644,9 +643,8 @@ namespace Speeder.Core
         //数据体
         private int OnWriteData(byte[] buf, int size, int nmemb, object extraData)
         {
-            byte[] temp = buf;
-            int length = temp.Length;
-            System.Array.Copy(temp, 0, ReceiveData, ReceiveSize, length);
+            int length = buf.Length;
+            System.Array.Copy(buf, 0, ReceiveData, ReceiveSize, length);
             ReceiveSize += length;
 
             if (ReceiveSize >= MaxReceiveSize)
