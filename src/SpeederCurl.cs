@@ -239,8 +239,8 @@ namespace Speeder.Core
                 Easy.HeaderFunction headFun = new Easy.HeaderFunction(OnHeaderData);
                 myCurl.SetOpt(Speeder.LibCurlNet.CURLoption.CURLOPT_HEADERFUNCTION, headFun);  //头部
                 //体
-                Easy.WriteFunction myFun = new Easy.WriteFunction(OnWriteData);
-                myCurl.SetOpt(Speeder.LibCurlNet.CURLoption.CURLOPT_WRITEFUNCTION, myFun);  //主体
+                Easy.WriteFunction writeFun = new Easy.WriteFunction(OnWriteData);
+                myCurl.SetOpt(Speeder.LibCurlNet.CURLoption.CURLOPT_WRITEFUNCTION, writeFun);  //主体
 
                 //执行
                 CURLcode cc = myCurl.Perform();
@@ -386,11 +386,11 @@ namespace Speeder.Core
         //获取响应时间
         private void GetCurlTime(string[] fields, Easy easy, resp_info resp)
         {
-            double Times = 0;
+            double StartTransferTime = 0;
             double resp_time = 0;
             double DnsTime = 0;
             double ConnectTime = 0;
-            double PageTime = 0;
+            double PreTransferTime = 0;
             double redirect_time = 0;
 
             #region 响应总时间
@@ -440,12 +440,12 @@ namespace Speeder.Core
             //sendreq判断
             if (Array.IndexOf(fields, "send_req") != -1)
             {
-                easy.GetInfo(CURLINFO.CURLINFO_PRETRANSFER_TIME, ref PageTime);
-                if (PageTime < 0)
+                easy.GetInfo(CURLINFO.CURLINFO_PRETRANSFER_TIME, ref PreTransferTime);
+                if (PreTransferTime < 0)
                 {
-                    PageTime = 0;
+                    PreTransferTime = 0;
                 }
-                resp.send_req = ConvertTimeValue(PageTime - ConnectTime);
+                resp.send_req = ConvertTimeValue(PreTransferTime - ConnectTime);
             }
             #endregion
 
@@ -453,12 +453,12 @@ namespace Speeder.Core
             //wait_resp判断
             if (Array.IndexOf(fields, "wait_resp") != -1)
             {
-                easy.GetInfo(CURLINFO.CURLINFO_STARTTRANSFER_TIME, ref Times);
-                if (Times < 0)
+                easy.GetInfo(CURLINFO.CURLINFO_STARTTRANSFER_TIME, ref StartTransferTime);
+                if (StartTransferTime < 0)
                 {
-                    Times = 0;
+                    StartTransferTime = 0;
                 }
-                resp.wait_resp = ConvertTimeValue(Times - PageTime);
+                resp.wait_resp = ConvertTimeValue(StartTransferTime - PreTransferTime);
             }
             #endregion
 
@@ -467,7 +467,7 @@ namespace Speeder.Core
             //响应数据时间
             if (Array.IndexOf(fields, "receive") != -1)
             {
-                resp.receive = ConvertTimeValue(resp_time - redirect_time - Times);
+                resp.receive = ConvertTimeValue(resp_time - redirect_time - StartTransferTime);
             }
             #endregion
 
